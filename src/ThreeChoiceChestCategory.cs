@@ -1,0 +1,15 @@
+using RoR2;
+
+namespace ThreeChoiceChests
+{
+    /// <summary>
+    /// Theme that groups a chest's reward choices; General is the default first member.
+    /// </summary>
+    public enum ThreeChoiceChestCategory
+    {
+        General,
+        Damage,
+        Healing,
+        Utility
+    }
+}

@@ -1,0 +1,16 @@
+using RoR2;
+using UnityEngine;
+using UnityEngine.Networking;
+
+namespace ThreeChoiceChests
+{
+    /// <summary>
+    /// Marks a chest as giving a choice and carries its reward batch and last user.
+    /// </summary>
+    public class ThreeChoiceChestMarker : MonoBehaviour
+    {
+        public ThreeChoiceChestCategory category;
+        public Interactor lastInteractor;
+        internal ChestRewardCapture.Batch rewardBatch;
+    }
+}
