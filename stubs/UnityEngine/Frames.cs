@@ -8,7 +8,6 @@ namespace UnityEngine
     public static class Time
     {
         public static float timeScale = 1f;
-        public static float time { get; internal set; }
         public static float unscaledTime { get; internal set; }
         public static float deltaTime { get; internal set; }
         public static float fixedDeltaTime { get; internal set; } = 0.02f;
@@ -36,7 +35,6 @@ namespace UnityEngine
             Time.frameCount++;
             Time.unscaledTime += FrameSeconds;
             Time.deltaTime = FrameSeconds * Time.timeScale;
-            Time.time += Time.deltaTime;
             // A stopped clock runs no physics step.
             if (Time.deltaTime > 0f)
             {
