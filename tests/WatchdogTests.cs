@@ -30,7 +30,7 @@ namespace ThreeChoiceChests.Tests
         }
 
         [Fact]
-        public void An_owner_who_disconnects_has_the_reward_cancelled()
+        public void An_owner_who_disconnects_has_the_open_and_the_queued_reward_cancelled()
         {
             Play.Start();
             CharacterMaster owner = Play.Player();
@@ -40,6 +40,7 @@ namespace ThreeChoiceChests.Tests
             try
             {
                 Play.Buy(owner);
+                Play.Buy(owner);
                 Play.WaitForPanel();
                 Object.Destroy(Play.UserOf(owner).gameObject);
                 Frames.Step(2);
@@ -48,7 +49,8 @@ namespace ThreeChoiceChests.Tests
             {
                 ChoiceExtensionApi.RewardCancelled -= record;
             }
-            Assert.Equal(ChoiceCancellationReason.OwnerDisconnected, Assert.Single(cancelled).Reason);
+            Assert.Equal(new[] { 1UL, 2UL }, cancelled.Select(cancellation => cancellation.Reward.Id.RewardNumber));
+            Assert.All(cancelled, cancellation => Assert.Equal(ChoiceCancellationReason.OwnerDisconnected, cancellation.Reason));
             Assert.Empty(Play.Pickers);
         }
 

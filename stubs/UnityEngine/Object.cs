@@ -174,7 +174,7 @@ namespace UnityEngine
 
         internal static GameObject Clone(GameObject original, Transform parent, bool asset)
         {
-            GameObject copy = new GameObject(original.name, asset);
+            GameObject copy = new GameObject(original.name, asset, original.transform.GetType());
             copy.activeSelf = original.activeSelf;
             copy.transform.localPosition = original.transform.localPosition;
             copy.transform.rotation = original.transform.rotation;
