@@ -88,7 +88,7 @@ namespace UnityEngine
             foreach (GameObject gameObject in GameObject.scene.ToArray())
                 if (gameObject.activeInHierarchy)
                     foreach (Component component in gameObject.components)
-                        if (component is T match && component) found.Add(match);
+                        if (component is T match) found.Add(match);
             return found.ToArray();
         }
     }
@@ -106,7 +106,6 @@ namespace UnityEngine
         private bool activeSelf = true;
 
         public Transform transform { get; private set; }
-        public GameObject gameObject => this;
         public bool activeInHierarchy => !destroyed && activeSelf && (transform.parent == null || transform.parent.gameObject.activeInHierarchy);
 
         public GameObject(string name, params Type[] components) : this(name, false, components)
@@ -148,7 +147,7 @@ namespace UnityEngine
         public T GetComponent<T>()
         {
             foreach (Component component in components)
-                if (component is T match && !component.destroyed) return match;
+                if (component is T match) return match;
             return default;
         }
 
@@ -163,7 +162,7 @@ namespace UnityEngine
         {
             if (!includeInactive && !activeInHierarchy) return;
             foreach (Component component in components)
-                if (component is T match && !component.destroyed) found.Add(match);
+                if (component is T match) found.Add(match);
             foreach (Transform child in transform.children) child.gameObject.Collect(found, includeInactive);
         }
 
@@ -181,7 +180,7 @@ namespace UnityEngine
             if (parent != null) copy.transform.SetParent(parent, false);
             foreach (Component component in original.components)
             {
-                if (component is Transform || component.destroyed) continue;
+                if (component is Transform) continue;
                 Component clone = (Component)component.CloneObject();
                 if (clone is MonoBehaviour behaviour) behaviour.ResetState();
                 copy.Attach(clone);
