@@ -249,11 +249,11 @@ namespace ThreeChoiceChests
 
         private static void ReleasePause()
         {
-            if (!ownsPause) return;
+            // The release waits while the pause screen is open, as that screen hands back the
+            // stopped scale it found; restoring is skipped when another source has changed it.
+            if (!ownsPause || PauseManager.PauseScreenIsOpen()) return;
             ownsPause = false;
-            // Restoring is skipped while the pause screen is open or another source has changed
-            // the scale, leaving that pause in control.
-            if (!PauseManager.PauseScreenIsOpen() && Time.timeScale == 0)
+            if (Time.timeScale == 0)
                 Time.timeScale = priorScale;
         }
 

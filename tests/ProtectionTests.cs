@@ -65,6 +65,14 @@ namespace ThreeChoiceChests.Tests
             Assert.Equal(0f, Time.timeScale);
             owner.GetBody().healthComponent.TakeDamage(new DamageInfo { damage = 40f });
             Assert.Equal(60f, owner.GetBody().healthComponent.health);
+            // The pause screen ends the display; once it closes the choice comes back, still paused.
+            PauseManager.isPaused = true;
+            panel.pickerController.GetComponent<NetworkUIPromptController>().SetParticipantMaster(null);
+            Frames.Step();
+            PauseManager.isPaused = false;
+            panel = Play.WaitForPanel();
+            Frames.Step();
+            Assert.Equal(0f, Time.timeScale);
             panel.GetComponentsInChildren<MPButton>(false)[0].Press();
             Frames.Step();
             Assert.Equal(0.5f, Time.timeScale);
