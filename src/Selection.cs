@@ -97,7 +97,7 @@ namespace ThreeChoiceChests
             // sets it.
             if (!Selecting) return;
             Selecting = false;
-            until = now + 0.85f;
+            until = now + SelectionTiming.ExitProtectionSeconds;
         }
 
         public bool Protected(double now)
@@ -160,10 +160,10 @@ namespace ThreeChoiceChests
                 "[Selection Protection] owner=" + owner.netId + " " +
                 (value ? "enter" :
                     "exit; move/heal restored; invulnerability/untargetable tail=" +
-                    0.85f.ToString() + "s"));
+                    SelectionTiming.ExitProtectionSeconds.ToString() + "s"));
             // Buffs last 0.35 seconds while selecting and are renewed every 0.1 seconds by Tick;
             // on exit they cover the 0.85 second tail.
-            RefreshBuffs(owner, value ? 0.35f : 0.85f);
+            RefreshBuffs(owner, value ? SelectionTiming.ProtectionLeaseSeconds : SelectionTiming.ExitProtectionSeconds);
         }
 
         private static bool Selecting(CharacterBody body)
@@ -214,7 +214,7 @@ namespace ThreeChoiceChests
                     continue;
                 }
                 if (pair.Value.Selecting)
-                    RefreshBuffs(owner, 0.35f);
+                    RefreshBuffs(owner, SelectionTiming.ProtectionLeaseSeconds);
             }
         }
 
