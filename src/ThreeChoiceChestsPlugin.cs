@@ -148,7 +148,7 @@ namespace ThreeChoiceChests
             // When the plugin loads during a run that is already going, onRunStartGlobal has fired
             // already, so the run scope is opened here.
             if (NetworkServer.active && Run.instance) ChoiceExtensionRuntime.BeginRun(Run.instance);
-            Logger.LogInfo("ThreeChoiceChests 1.3.2 loaded.");
+            Logger.LogInfo($"{PluginName} {PluginVersion} loaded.");
         }
 
         void OnDestroy()
