@@ -1,10 +1,7 @@
 using System;
-using System.Collections.Concurrent;
 using System.Collections.Generic;
 using System.Collections.ObjectModel;
 using RoR2;
-using RoR2.UI;
-using UnityEngine;
 using UnityEngine.Networking;
 
 namespace ThreeChoiceChests
@@ -112,7 +109,7 @@ namespace ThreeChoiceChests
             var chain = CandidateText; if (chain == null || composing || !picker || !picker.GetComponent<OwnedChoiceMarker>() || picker.options == null || index < 0 || index >= picker.options.Length) return original;
             var prompt = picker.GetComponent<NetworkUIPromptController>(); var owner = prompt ? prompt.currentParticipantMaster : null;
             // A logical id is only known on the server; clients get a null LogicalId.
-            ChoiceId? logical = TryGetServerBinding(picker, out var binding) ? binding.Reward.Id : (ChoiceId?)null;
+            ChoiceId? logical = TryGetServerBinding(picker, out var binding) ? binding.Reward.Id : null;
             var context = new CandidateTooltipContext(picker, owner, logical, index, picker.options[index]);
             string body = original; int added = 0; composing = true;
             try

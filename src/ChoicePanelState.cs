@@ -1,7 +1,6 @@
 using System.Collections.Generic;
 using RoR2.UI;
 using UnityEngine;
-using UnityEngine.EventSystems;
 using UnityEngine.UI;
 
 namespace ThreeChoiceChests

@@ -1,8 +1,3 @@
-using RoR2;
-using RoR2.Networking;
-using System.Security.Cryptography;
-using UnityEngine.Networking;
-
 namespace ThreeChoiceChests
 {
     /// <summary>

@@ -4,8 +4,6 @@ using System.Runtime.CompilerServices;
 using RoR2;
 using RoR2.UI;
 using UnityEngine;
-using UnityEngine.Events;
-using UnityEngine.UI;
 
 namespace ThreeChoiceChests;
 
@@ -94,10 +92,9 @@ internal sealed class ChoiceTooltipPanel : MonoBehaviour
     string title = Language.GetString(pickup.nameToken);
     string plainDescription = ThreeChoiceShortTextCatalog.GetEffect(ItemCatalog.GetItemDef(pickup.itemIndex),
       EquipmentCatalog.GetEquipmentDef(pickup.equipmentIndex));
-    int index;
     // Extension text is composed only for a visible, enabled, interactable button with a recorded
     // index; otherwise the short effect text is used unchanged.
-    string body = !hidden && isActiveAndEnabled && button.IsInteractable() && candidateIndices.TryGetValue(button, out index)
+    string body = !hidden && isActiveAndEnabled && button.IsInteractable() && candidateIndices.TryGetValue(button, out int index)
       ? ChoiceExtensionApi.ComposeBody(panel.pickerController, index, plainDescription)
       : plainDescription;
     // The extension call may invalidate the button or panel; revalidate before applying state.
@@ -169,12 +166,12 @@ internal sealed class ChoiceTooltipPanel : MonoBehaviour
     // caller turns that into the fallback.
     if (item) {
       source = "ItemIcon.SetItemIndex/ItemDef.darkColorIndex";
-      return (Color)ColorCatalog.GetColor(item.darkColorIndex);
+      return ColorCatalog.GetColor(item.darkColorIndex);
     }
     EquipmentDef equipment = EquipmentCatalog.GetEquipmentDef(pickup.equipmentIndex);
     if (equipment) {
       source = "EquipmentIcon.SetDisplayData/EquipmentDef.colorIndex";
-      return (Color)ColorCatalog.GetColor(equipment.colorIndex);
+      return ColorCatalog.GetColor(equipment.colorIndex);
     }
     throw new InvalidOperationException("Candidate has no native item/equipment tooltip color source.");
   }

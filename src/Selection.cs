@@ -1,4 +1,3 @@
-using BepInEx;
 using RoR2;
 using System;
 using System.Collections.Generic;

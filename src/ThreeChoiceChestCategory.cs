@@ -1,5 +1,3 @@
-using RoR2;
-
 namespace ThreeChoiceChests
 {
     /// <summary>

@@ -1,6 +1,5 @@
 using RoR2;
 using UnityEngine;
-using UnityEngine.Networking;
 
 namespace ThreeChoiceChests
 {

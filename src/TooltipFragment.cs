@@ -86,7 +86,7 @@ namespace ThreeChoiceChests
 
                         // Size takes a plain number or a percentage, parsed with the invariant
                         // culture so "1.5" parses the same under every locale.
-                        if (name == "size" && !float.TryParse(value.TrimEnd('%'), NumberStyles.Float, CultureInfo.InvariantCulture, out float size))
+                        if (name == "size" && !float.TryParse(value.TrimEnd('%'), NumberStyles.Float, CultureInfo.InvariantCulture, out _))
                         {
                             return false;
                         }
