@@ -2,7 +2,6 @@
 // prefabs and message types, and sending a message to the host's own client.
 using System;
 using System.Collections.Generic;
-using R2API.Networking;
 using R2API.Networking.Interfaces;
 using UnityEngine;
 using UnityEngine.Networking;

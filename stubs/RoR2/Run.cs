@@ -2,7 +2,6 @@
 // (RoR2.Networking.NetworkManagerSystem).
 using System;
 using System.Collections.Generic;
-using UnityEngine;
 using UnityEngine.Networking;
 
 namespace RoR2

@@ -1,6 +1,5 @@
 // Stand-in for the engine's UI (UnityEngine.UI, UnityEngine.EventSystems, UnityEngine.Events) and
 // TextMesh Pro's types, with the members the plugin touches.
-using System;
 using System.Collections.Generic;
 
 namespace UnityEngine.Events
